@@ -1,0 +1,64 @@
+using System;
+using System.Runtime.InteropServices;
+
+public static class InteropServices
+{
+    public static byte[] StructToBytes(object sourceStruct)
+    {
+        int structSize = Marshal.SizeOf(sourceStruct);
+        byte[] structBytes = new byte[structSize];
+
+        // The array is pinned so its address does not move while the struct is marshalled into it.
+        GCHandle gch = GCHandle.Alloc(structBytes, GCHandleType.Pinned);
+        Marshal.StructureToPtr(sourceStruct, gch.AddrOfPinnedObject(), false);
+        gch.Free();
+
+        return structBytes;
+    }
+
+    public static object BytesToStruct(byte[] bytes, Type t)
+    {
+        GCHandle gch = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+        object tempObject = Marshal.PtrToStructure(gch.AddrOfPinnedObject(), t);
+        gch.Free();
+        return tempObject;
+    }
+
+    public static object StructToStruct(object sourceStruct, Type t)
+    {
+        byte[] tempBytes;
+        tempBytes = StructToBytes(sourceStruct);
+        return BytesToStruct(tempBytes, t);
+    }
+
+    /// <summary>
+    /// Sums the data as little-endian 16-bit words and returns the two's complement, so adding the
+    /// result to the sum gives 0. An odd length gets a zero byte appended. Example: bytes 01 00 02
+    /// 00 sum to 3, giving 0xFFFD.
+    /// </summary>
+    public static ushort CalculateLRC(byte[] bytes)
+    {
+        byte[] byteArrayInMingledArray;
+        ushort LRC = 0;
+        
+        if (bytes.Length % 2 != 0) //ODD
+        {
+            byteArrayInMingledArray = new byte[bytes.Length + 1];
+            Array.Copy(bytes, byteArrayInMingledArray, bytes.Length);
+            byteArrayInMingledArray[byteArrayInMingledArray.Length - 1] = 0;
+        }
+        else //EVEN
+        {
+            byteArrayInMingledArray = bytes;
+        }
+
+        ushort[] shortArray = new ushort[byteArrayInMingledArray.Length / 2];
+        Buffer.BlockCopy(byteArrayInMingledArray, 0, shortArray, 0, byteArrayInMingledArray.Length);
+
+        LRC = 0;
+        for (int i = 0; i < shortArray.Length; i++)
+            LRC += shortArray[i];
+
+        return (ushort)(~LRC + 1);
+    }
+}
