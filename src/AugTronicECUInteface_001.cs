@@ -175,7 +175,7 @@ public class AugTronicECUInteface_001
         try
         {
             serialPort.Write(sendData, 0, sendData.Length);
-            sentBytes = sendData.Length;
+            sentBytes += sendData.Length;
             // The receive buffer is rewound after each send so the next reply lands at position 0,
             // where the ACK and CRC checks look for it.
             serialRxBufferPosition = 0;
