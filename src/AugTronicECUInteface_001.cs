@@ -172,13 +172,14 @@ public class AugTronicECUInteface_001
 
         Array.Copy(tempBytes, sendData, tempBytes.Length);
 
+        // The receive buffer is rewound before each send, as the reply can arrive before Write
+        // returns, so the reply lands at position 0, where the ACK and CRC checks look for it.
+        serialRxBufferPosition = 0;
+
         try
         {
             serialPort.Write(sendData, 0, sendData.Length);
             sentBytes += sendData.Length;
-            // The receive buffer is rewound after each send so the next reply lands at position 0,
-            // where the ACK and CRC checks look for it.
-            serialRxBufferPosition = 0;
 
             sentPackets++;
         }

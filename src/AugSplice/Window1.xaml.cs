@@ -18,8 +18,8 @@ namespace AugSplice
         /// </summary>
         long pageWriteStartTime;
         /// <summary>
-        /// ushort limits the firmware size to 65535 bytes; larger files wrap when cast at the
-        /// assignment below.
+        /// ushort limits the firmware size to 65535 bytes; larger files are refused before the cast
+        /// at the assignment below.
         /// </summary>
         ushort fileDataLength;
         ushort flashBytePos;
@@ -151,6 +151,8 @@ namespace AugSplice
                 ulong checkSumCalcResult = adler32(dataByte, dataByte.Length);
 
                 if (fileChecksum != checkSumCalcResult) { label9.Content = "File corrupted please re-download."; return; }
+
+                if (dataByte.Length > ushort.MaxValue) { label9.Content = "File too large for the DME."; return; }
 
                 flashBytePos = 0;
                 fileDataLength = (ushort)dataByte.Length;  //fileDataLength is in bytes because this is added to flashBytePos and flashBytePos counts in bytes not words (or page blocks)
