@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
-using System.Threading;
 
 if (args.Length != 2)
 {
@@ -37,10 +36,6 @@ while (true)
         port.Write("CRC");
         continue;
     }
-
-    // A real bootloader takes a few milliseconds per packet; the updater rewinds its receive buffer
-    // just after each write, so an instant answer could be lost.
-    Thread.Sleep(20);
 
     USARTCommandHeader_001 command = (USARTCommandHeader_001)InteropServices.BytesToStruct(packet, typeof(USARTCommandHeader_001));
     if (command.commandByte == AugTronicSerialConstants_001.USART_CMD_PROGRAM_FLASH_PAGE)
