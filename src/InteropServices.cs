@@ -38,22 +38,22 @@ public static class InteropServices
     /// </summary>
     public static ushort CalculateLRC(byte[] bytes)
     {
-        byte[] byteArrayInMingledArray;
+        byte[] evenLengthBytes;
         ushort LRC = 0;
         
         if (bytes.Length % 2 != 0) //ODD
         {
-            byteArrayInMingledArray = new byte[bytes.Length + 1];
-            Array.Copy(bytes, byteArrayInMingledArray, bytes.Length);
-            byteArrayInMingledArray[byteArrayInMingledArray.Length - 1] = 0;
+            evenLengthBytes = new byte[bytes.Length + 1];
+            Array.Copy(bytes, evenLengthBytes, bytes.Length);
+            evenLengthBytes[evenLengthBytes.Length - 1] = 0;
         }
         else //EVEN
         {
-            byteArrayInMingledArray = bytes;
+            evenLengthBytes = bytes;
         }
 
-        ushort[] shortArray = new ushort[byteArrayInMingledArray.Length / 2];
-        Buffer.BlockCopy(byteArrayInMingledArray, 0, shortArray, 0, byteArrayInMingledArray.Length);
+        ushort[] shortArray = new ushort[evenLengthBytes.Length / 2];
+        Buffer.BlockCopy(evenLengthBytes, 0, shortArray, 0, evenLengthBytes.Length);
 
         LRC = 0;
         for (int i = 0; i < shortArray.Length; i++)

@@ -25,7 +25,7 @@ namespace AugSplice
         ushort flashBytePos;
         PageWriteRequestPacket pageWriteRequest;
         byte[] dataByte;
-        bool hexFileWriteInProgress = false;
+        bool firmwareWriteInProgress = false;
 
         public MainWindow()
         {
@@ -67,7 +67,7 @@ namespace AugSplice
 
                 // The first 3 reply bytes are ASCII "ACK"; any other 3 bytes end the write as
                 // failed. The buffer is rewound by the next send, so each ACK is acted on once.
-                if( hexFileWriteInProgress && serialHandler.SerialRxBufferPosition >= 3)
+                if( firmwareWriteInProgress && serialHandler.SerialRxBufferPosition >= 3)
                 {
                     if (serialHandler.serialRxBuffer[0] == 0x41 && serialHandler.serialRxBuffer[1] == 0x43 && serialHandler.serialRxBuffer[2] == 0x4B)
                     {
@@ -77,18 +77,18 @@ namespace AugSplice
                     {
                         label9.Content = "Upgrade failed, transmission error, please retry, for consistent failures contact technical support.";
                         groupBox1.IsEnabled = true;
-                        hexFileWriteInProgress = false;
+                        firmwareWriteInProgress = false;
                     }
                 }
 
-                if (hexFileWriteInProgress)
+                if (firmwareWriteInProgress)
                 {
                     // 50,000,000 ticks is 5 seconds without an acknowledgement.
                     if (DateTime.Now.Ticks - pageWriteStartTime > 50000000)
                     {
                         label9.Content = "Upgrade failed, ECU did not respond, please retry, for consistent failures contact technical support.";
                         groupBox1.IsEnabled = true;
-                        hexFileWriteInProgress = false;
+                        firmwareWriteInProgress = false;
                     }
                 }
             }
@@ -99,7 +99,7 @@ namespace AugSplice
             if (System.Windows.MessageBox.Show("This will return the DME to normal operational mode. This should not be done in the event of a failed code update.", "Confirm request", System.Windows.MessageBoxButton.OKCancel) != System.Windows.MessageBoxResult.OK)
                 return;
 
-            if (serialHandler == null || hexFileWriteInProgress == true)
+            if (serialHandler == null || firmwareWriteInProgress == true)
                 return;
 
             USARTCommandHeader_001 structData = new USARTCommandHeader_001();
@@ -111,7 +111,7 @@ namespace AugSplice
 
         private void button7_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            if (serialHandler == null || hexFileWriteInProgress == true)
+            if (serialHandler == null || firmwareWriteInProgress == true)
                 return;
 
             if (System.Windows.MessageBox.Show("Only update firmware as directed by SellaVio Ltd using only the supplied firmware. Do not remove power from DME during update.", "Confirm request", System.Windows.MessageBoxButton.OKCancel) == System.Windows.MessageBoxResult.Cancel)
@@ -136,17 +136,17 @@ namespace AugSplice
                 // padded.
                 pageWriteRequest.commandHeader.packetHeader.packetSize = (ushort)Marshal.SizeOf(pageWriteRequest);
 
-                byte[] hexLines = System.IO.File.ReadAllBytes(dlg.FileName);
+                byte[] fileBytes = System.IO.File.ReadAllBytes(dlg.FileName);
 
                 // The file is an 8-byte checksum followed by the firmware bytes.
-                if (hexLines.Length < 8) { label9.Content = "File corrupted please re-download."; return; }
+                if (fileBytes.Length < 8) { label9.Content = "File corrupted please re-download."; return; }
 
-                dataByte = new byte[hexLines.Length - 8];
-                Array.Copy(hexLines, 8, dataByte, 0, dataByte.Length);
+                dataByte = new byte[fileBytes.Length - 8];
+                Array.Copy(fileBytes, 8, dataByte, 0, dataByte.Length);
 
                 // The first 8 bytes are read as a little-endian 64-bit value and compared with the
                 // Adler-32 of the rest, so the top 4 bytes must be zero.
-                ulong fileChecksum = BitConverter.ToUInt64(hexLines, 0);
+                ulong fileChecksum = BitConverter.ToUInt64(fileBytes, 0);
 
                 ulong checkSumCalcResult = adler32(dataByte, dataByte.Length);
 
@@ -156,7 +156,7 @@ namespace AugSplice
 
                 flashBytePos = 0;
                 fileDataLength = (ushort)dataByte.Length;  //fileDataLength is in bytes because this is added to flashBytePos and flashBytePos counts in bytes not words (or page blocks)
-                hexFileWriteInProgress = true;
+                firmwareWriteInProgress = true;
 
                 label9.Content = "AugTronic Binary file write in progress.";
                 groupBox1.IsEnabled = false;
@@ -188,9 +188,9 @@ namespace AugSplice
         /// </summary>
         private void SendPage()
         {
-            if (serialHandler == null || serialHandler.SerialPortError == true || hexFileWriteInProgress == false)
+            if (serialHandler == null || serialHandler.SerialPortError == true || firmwareWriteInProgress == false)
             {
-                hexFileWriteInProgress = false;
+                firmwareWriteInProgress = false;
                 groupBox1.IsEnabled = true;
                 return;
             }
@@ -234,13 +234,13 @@ namespace AugSplice
             {
                 label9.Content = "Upgrade completed successfully.";
                 groupBox1.IsEnabled = true;
-                hexFileWriteInProgress = false;
+                firmwareWriteInProgress = false;
             }
         }
 
         private void button2_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            if (this.hexFileWriteInProgress)
+            if (this.firmwareWriteInProgress)
                 return;
 
             if (serialHandler != null)
@@ -266,7 +266,7 @@ namespace AugSplice
             if (System.Windows.MessageBox.Show("This will place the DME into firmware update mode. Following completion of firmware update the DME must be put back in run mode to resume normal operation.", "Confirm request", System.Windows.MessageBoxButton.OKCancel) != System.Windows.MessageBoxResult.OK)
                 return;
            
-            if (this.hexFileWriteInProgress)
+            if (this.firmwareWriteInProgress)
                 return;
             
             if (serialHandler != null)
@@ -281,7 +281,7 @@ namespace AugSplice
 
         private void button4_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            if (this.hexFileWriteInProgress)
+            if (this.firmwareWriteInProgress)
                 return;
 
             if (serialHandler != null)
