@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Runtime.InteropServices;
 
 /// <summary>
@@ -44,7 +43,7 @@ public static class AugTronicSerialConstants_001
     //Outgoing Commands from PC
     public const byte USART_CMD_START_BOOTLOADER = 5; //get out of current app, put into bootloader we also shut down any automatic onging communication and wait for new commands
     public const byte USART_CMD_START_MAIN_APPLICATION = 6; //stop bootloader execution, jump to main block and resume application mode
-    public const byte USART_CMD_PROGRAM_FLASH_PAGE = 7;//Follow this command with a flashPageRequestStruct where page size is determined by AugTronicSerialConstants_001.pageSize define
+    public const byte USART_CMD_PROGRAM_FLASH_PAGE = 7;//Follow this command with a PageWriteRequestPacket where page size is determined by AugTronicSerialConstants_001.pageSizeWords
     public const byte USART_CMD_GET_BOOTLOADER_STATUS = 8;
     public const byte USART_CMD_PING_BOOTLOADER = 9; //wait for a reply from the DME.
 }
