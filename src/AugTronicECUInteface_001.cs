@@ -157,8 +157,7 @@ public class AugTronicECUInteface_001
         byte[] dataForLRC = new byte[(sendData.Length - Marshal.SizeOf(structType.packetHeader.crcHeader))];
         Array.Copy(sendData, Marshal.SizeOf(structType.packetHeader.crcHeader), dataForLRC, 0, dataForLRC.Length);
 
-        ushort outgoingLRC = InteropServices.CalculateLRC(dataForLRC);
-        txLRC = outgoingLRC;
+        txLRC = InteropServices.CalculateLRC(dataForLRC);
 
         // Only the 6-byte header goes round the struct conversion to set crc16; the payload bytes
         // are left as they are.
@@ -166,7 +165,7 @@ public class AugTronicECUInteface_001
         Array.Copy(sendData, tempBytes, tempBytes.Length);
 
         USARTCommandHeader_001 tempStruct = (USARTCommandHeader_001)InteropServices.BytesToStruct(tempBytes, typeof(USARTCommandHeader_001));
-        tempStruct.packetHeader.crcHeader.crc16 = outgoingLRC;
+        tempStruct.packetHeader.crcHeader.crc16 = txLRC;
 
         tempBytes = InteropServices.StructToBytes(tempStruct);
 

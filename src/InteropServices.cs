@@ -26,9 +26,7 @@ public static class InteropServices
 
     public static object StructToStruct(object sourceStruct, Type t)
     {
-        byte[] tempBytes;
-        tempBytes = StructToBytes(sourceStruct);
-        return BytesToStruct(tempBytes, t);
+        return BytesToStruct(StructToBytes(sourceStruct), t);
     }
 
     /// <summary>
@@ -39,7 +37,6 @@ public static class InteropServices
     public static ushort CalculateLRC(byte[] bytes)
     {
         byte[] evenLengthBytes;
-        ushort LRC = 0;
         
         if (bytes.Length % 2 != 0) //ODD
         {
@@ -55,7 +52,7 @@ public static class InteropServices
         ushort[] shortArray = new ushort[evenLengthBytes.Length / 2];
         Buffer.BlockCopy(evenLengthBytes, 0, shortArray, 0, evenLengthBytes.Length);
 
-        LRC = 0;
+        ushort LRC = 0;
         for (int i = 0; i < shortArray.Length; i++)
             LRC += shortArray[i];
 
