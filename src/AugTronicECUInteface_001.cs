@@ -150,18 +150,18 @@ public class AugTronicECUInteface_001
         if (serialPortError)
             return false;
 
-        USARTCommandHeader_001 structType = new USARTCommandHeader_001();
+        USARTCommandHeader_001 header = new USARTCommandHeader_001();
 
         // The checksum covers every byte after the 3-byte checksum header, so the size field,
         // command and payload are protected but the checksum itself is not.
-        byte[] dataForLRC = new byte[(sendData.Length - Marshal.SizeOf(structType.packetHeader.crcHeader))];
-        Array.Copy(sendData, Marshal.SizeOf(structType.packetHeader.crcHeader), dataForLRC, 0, dataForLRC.Length);
+        byte[] dataForLRC = new byte[(sendData.Length - Marshal.SizeOf(header.packetHeader.crcHeader))];
+        Array.Copy(sendData, Marshal.SizeOf(header.packetHeader.crcHeader), dataForLRC, 0, dataForLRC.Length);
 
         txLRC = InteropServices.CalculateLRC(dataForLRC);
 
         // Only the 6-byte header goes round the struct conversion to set crc16; the payload bytes
         // are left as they are.
-        byte[] tempBytes = new byte[Marshal.SizeOf(structType)];
+        byte[] tempBytes = new byte[Marshal.SizeOf(header)];
         Array.Copy(sendData, tempBytes, tempBytes.Length);
 
         USARTCommandHeader_001 tempStruct = (USARTCommandHeader_001)InteropServices.BytesToStruct(tempBytes, typeof(USARTCommandHeader_001));
