@@ -103,16 +103,13 @@ public class AugTronicECUInteface_001
             return;
         }
 
-        byte newByte;
-
         string readStr = serialPort.ReadExisting();
         for( int i = 0; i < readStr.Length; i++ ) 
         {
             if (serialRxBufferPosition >= serialRxBuffer.Length)
                 break;
 
-            newByte = (byte) readStr[i];
-            serialRxBuffer[serialRxBufferPosition] = newByte;
+            serialRxBuffer[serialRxBufferPosition] = (byte) readStr[i];
             serialRxBufferPosition++;
 
             // A reply counts as received once its first 3 bytes arrive; "CRC" there means the unit

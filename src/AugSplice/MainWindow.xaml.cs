@@ -32,7 +32,6 @@ namespace AugSplice
 
             System.Windows.Threading.DispatcherTimer dispatcherTimer = new System.Windows.Threading.DispatcherTimer(); 
             dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick); 
-            // 100000 ticks is 10 ms.
             dispatcherTimer.Interval = new TimeSpan(100000); //one tick is a 100 nano second so we tick at 100,000 x 100ns = 100 hz
             dispatcherTimer.Start();
 
